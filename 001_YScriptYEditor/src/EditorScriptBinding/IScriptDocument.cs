@@ -1,0 +1,11 @@
+using YScript.Code;
+
+namespace YScript.YEditor.EditorScriptBinding;
+
+public interface IScriptDocument : ITextDocument
+{
+    void Execute();
+    void ExecuteInTerminal();
+    void Debug();
+    void Decompile();
+}
