@@ -365,9 +365,9 @@ internal class Program
 		// Stocker le résultat sous le nom de la librairie
 		if (results > 0)
 		{
-			script.SetGlobal(name);
 			// Oublier les autres si présents
 			script.Pop(results - 1);
+			script.SetGlobal(name);
 		}
 		return true;
 	}
