@@ -1,4 +1,3 @@
-using YScript.YEditor.Services.Abstractions;
 
 namespace YScript.YEditor.Services;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Fluid;
-using YScript.YEditor.Services.Abstractions;
 
 namespace YScript.YEditor.Services;
 

@@ -4,8 +4,8 @@ using YScript.Code.Ast;
 using YScript.Hosting;
 using YScript.IO;
 using YScript.Libraries;
+using YScript.Libraries.Auxiliary;
 using YScript.Runtime;
-using YScript.YEditor.Services.Abstractions;
 using YScript.YEditor.ViewModels;
 
 namespace YScript.YEditor.Services;

@@ -5,12 +5,6 @@ using System.Threading.Tasks;
 namespace YScript.YEditor.Services.YPack;
 
 /// <summary>
-/// Query methods take a nullable level that defaults to null, while install, uninstall and update
-/// require one.
-/// </summary>
-public enum YPackInstallLevel { Current, User, Global }
-
-/// <summary>
 /// Every call wraps its payload in a YPackResult and accepts a cancellation token.
 /// </summary>
 public interface IYPackService
@@ -64,7 +58,7 @@ public interface IYPackService
     /// <summary>
     /// Returns the installed package together with the version it replaced.
     /// </summary>
-    Task<YPackResult<(YPackPackageInfo NewPackage, string OldVersion)>> UpdateAsync(string name, YPackInstallLevel level, YPackContext context, CancellationToken cancellationToken = default);
+    Task<YPackResult<(YPackPackageInfo NewPackage, string? OldVersion)>> UpdateAsync(string name, YPackInstallLevel level, YPackContext context, CancellationToken cancellationToken = default);
 
     Task<YPackResult<IReadOnlyList<YPackSourceEntry>>> GetSourcesAsync(YPackContext context, CancellationToken cancellationToken = default);
 

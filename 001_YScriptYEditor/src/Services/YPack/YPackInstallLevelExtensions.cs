@@ -16,7 +16,7 @@ static class YPackInstallLevelExtensions
     /// Case-sensitive. Any other string, including empty, becomes User, so only the three exact
     /// strings round-trip.
     /// </summary>
-    public static YPackInstallLevel ParseLuaLevel(string level) => level switch
+    public static YPackInstallLevel ParseLuaLevel(this string? level) => level switch
     {
         "current" => YPackInstallLevel.Current,
         "global" => YPackInstallLevel.Global,

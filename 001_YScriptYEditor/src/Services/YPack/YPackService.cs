@@ -39,7 +39,7 @@ public sealed class YPackService : IYPackService
         CancellationToken cancellationToken = default)
         => InvokeAsync(context, "doc", [name, level?.ToLuaLevel()], results => (string?)results[0], cancellationToken);
 
-    public Task<YPackResult<(IReadOnlyList<YPackPackageSummary> Results, IReadOnlyList<YPackSourceError> Errors)>> SearchAsync(
+    public Task<YPackResult<(IReadOnlyList<YPackPackageSummary> Packages, IReadOnlyList<YPackSourceError> Errors)>> SearchAsync(
         string query,
         YPackContext context,
         string? source = null,
@@ -55,7 +55,7 @@ public sealed class YPackService : IYPackService
             return ((IReadOnlyList<YPackPackageSummary>)items, (IReadOnlyList<YPackSourceError>)errors);
         }, cancellationToken);
 
-    public Task<YPackResult<(IReadOnlyList<YPackPackageSummary> Results, IReadOnlyList<YPackSourceError> Errors)>> SearchPluginsAsync(
+    public Task<YPackResult<(IReadOnlyList<YPackPackageSummary> Packages, IReadOnlyList<YPackSourceError> Errors)>> SearchPluginsAsync(
         string query,
         YPackContext context,
         string? source = null,
@@ -96,16 +96,16 @@ public sealed class YPackService : IYPackService
             (bool)(results[0] ?? true), cancellationToken);
 
     /// <summary>
-    /// Success can still carry a message in the second result; a missing first table gives an info
+    /// The second result is the version that was replaced; a missing first table gives an info
     /// record with empty fields rather than null.
     /// </summary>
-    public Task<YPackResult<(YPackPackageInfo? Info, string? Error)>> UpdateAsync(
+    public Task<YPackResult<(YPackPackageInfo NewPackage, string? OldVersion)>> UpdateAsync(
         string name,
         YPackInstallLevel level,
         YPackContext context,
         CancellationToken cancellationToken = default)
         => InvokeAsync(context, "update", [name, level.ToLuaLevel()], results =>
-            (ToPackageInfo(AsDict(results[0])), results.Length > 1 ? results[1] as string : null),
+            (ToPackageInfo(AsDict(results[0]))!, results.Length > 1 ? results[1] as string : null),
             cancellationToken);
 
     public Task<YPackResult<IReadOnlyList<YPackSourceEntry>>> GetSourcesAsync(

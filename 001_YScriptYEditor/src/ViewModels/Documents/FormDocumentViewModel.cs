@@ -10,7 +10,6 @@ using ICSharpCode.AvalonEdit.CodeCompletion;
 using ICSharpCode.AvalonEdit.Document;
 using YScript.YEditor.EditorScriptBinding;
 using YScript.YEditor.Services;
-using YScript.YEditor.Utilities.Documents;
 
 namespace YScript.YEditor.ViewModels.Documents
 {

@@ -2,7 +2,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using YScript.Code;
 using YScript.YEditor.Debugging;
-using YScript.YEditor.DocumentLibrary;
 using YScript.YEditor.EditorScriptBinding;
 using YScript.YEditor.Services;
 

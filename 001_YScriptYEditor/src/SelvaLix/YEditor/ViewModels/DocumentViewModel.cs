@@ -7,11 +7,11 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using SelvaLix.YEditor.EditorScriptBinding;
-using SelvaLix.YEditor.Services;
-using SelvaLix.YEditor.Models;
+using YScript.YEditor.EditorScriptBinding;
+using YScript.YEditor.Services;
+using YScript.YEditor.Models;
 
-namespace SelvaLix.YEditor.ViewModels
+namespace YScript.YEditor.ViewModels
 {
 	public abstract partial class DocumentViewModel : ContentViewModel, IDocument, IDisposable
 	{

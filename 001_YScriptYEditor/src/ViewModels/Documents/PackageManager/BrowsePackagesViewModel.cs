@@ -141,9 +141,9 @@ public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposa
             Results = new ObservableCollection<YPackPackageSummary>(result.Value!.Packages);
 
             // Per-source errors do not hide the other results; two errors give "A : m1 ; B : m2".
-            var hasSourceErrors = result.Value.SourceErrors.Count > 0;
+            var hasSourceErrors = result.Value.Errors.Count > 0;
             StatusMessage = hasSourceErrors
-                ? string.Join(" ; ", System.Linq.Enumerable.Select(result.Value.SourceErrors, e => $"{e.Source} : {e.Message}"))
+                ? string.Join(" ; ", System.Linq.Enumerable.Select(result.Value.Errors, e => $"{e.Source} : {e.Message}"))
                 : null;
             StatusIsError = hasSourceErrors;
         }

@@ -5,7 +5,7 @@ namespace YScript.YEditor.ViewModels.Documents.PackageManager;
 /// <summary>
 /// Setting Token also raises change notification for HasToken, so bindings on HasToken refresh.
 /// </summary>
-public class SourceRow(string url, string? token = null) : ObservableObject
+public partial class SourceRow(string url, string? token = null) : ObservableObject
 {
     [ObservableProperty]
     private string _url = url;
