@@ -16,7 +16,17 @@ public class ScriptEngine : IScript, IDisposable
 	internal const string ObjectMeta = "yscript.object";
 
 	private const string PlumbingCode = """
-		local sethook = ...
+		local sethook, traceback = ...
+		local last
+		local function handler(message)
+			last = traceback("", 2):gsub("^\n", ""):gsub("\n[^\n]*%(yscript%)[^\n]*", "")
+			return message
+		end
+		local function takelast()
+			local trace = last
+			last = nil
+			return trace
+		end
 		local function check(ok, ...)
 			if ok then return ... end
 			error((...), 2)
@@ -31,7 +41,7 @@ public class ScriptEngine : IScript, IDisposable
 				if not ok then error(message, 2) end
 			end, mask, count)
 		end
-		return wrap, hook
+		return wrap, hook, handler, takelast
 		""";
 
 	private static readonly ConcurrentDictionary<IntPtr, ScriptEngine> Engines = new();
@@ -44,6 +54,8 @@ public class ScriptEngine : IScript, IDisposable
 	private int _nextObjectId;
 	private readonly int _wrapRef;
 	private readonly int _hookRef;
+	private readonly int _handlerRef;
+	private readonly int _takeLastRef;
 	private readonly int _dispatchRef;
 	private HookFunction? _countHook;
 	private HookEvents _countMask;
@@ -67,12 +79,13 @@ public class ScriptEngine : IScript, IDisposable
 		_lua.SetTop(top);
 		_lua.GetGlobal("debug");
 		_lua.GetField(-1, "sethook");
-		_lua.Remove(-2);
+		_lua.GetField(-2, "traceback");
+		_lua.Remove(-3);
 		_lua.PushNil();
 		_lua.SetGlobal("debug");
-		_lua.LoadString(PlumbingCode, PlumbingChunk);
-		_lua.Insert(-2);
-		_lua.Call(1, 2);
+		RunPlumbing(PlumbingCode, 2, 4);
+		_takeLastRef = _lua.Ref(LuaRegistry.Index);
+		_handlerRef = _lua.Ref(LuaRegistry.Index);
 		_hookRef = _lua.Ref(LuaRegistry.Index);
 		_wrapRef = _lua.Ref(LuaRegistry.Index);
 
@@ -243,12 +256,18 @@ public class ScriptEngine : IScript, IDisposable
 
 	public ScriptStatus Load(string source, string chunkName) => (ScriptStatus)_lua.LoadString(source, chunkName);
 
+	/// <remarks>The traceback where an error happens is kept for the next TraceBack.</remarks>
 	public Exception? PCall(int nargs, out int nresults, int wanted = -1)
 	{
-		var baseTop = _lua.GetTop() - nargs - 1;
-		if (_lua.PCall(nargs, wanted, 0) == LuaStatus.OK)
+		var function = _lua.GetTop() - nargs;
+		TakeLastTraceback();
+		_lua.RawGetInteger(LuaRegistry.Index, _main._handlerRef);
+		_lua.Insert(function);
+		var status = _lua.PCall(nargs, wanted, function);
+		_lua.Remove(function);
+		if (status == LuaStatus.OK)
 		{
-			nresults = _lua.GetTop() - baseTop;
+			nresults = _lua.GetTop() - function + 1;
 			return null;
 		}
 
@@ -269,8 +288,23 @@ public class ScriptEngine : IScript, IDisposable
 
 	public void Error(string message) => throw new ScriptException(message);
 
-	public void TraceBack(IScript thread, string? message, int level) =>
-		_lua.Traceback(((ScriptEngine)thread)._lua, message, level);
+	/// <summary>Right after a failed PCall, the traceback is the one where the error happened.</summary>
+	public void TraceBack(IScript thread, string? message, int level)
+	{
+		if (TakeLastTraceback() is { } trace)
+			_lua.PushString(message == null ? trace : message + "\n" + trace);
+		else
+			_lua.Traceback(((ScriptEngine)thread)._lua, message, level);
+	}
+
+	private string? TakeLastTraceback()
+	{
+		_lua.RawGetInteger(LuaRegistry.Index, _main._takeLastRef);
+		_lua.Call(0, 1);
+		var trace = _lua.ToString(-1, false);
+		_lua.Pop(1);
+		return trace;
+	}
 
 	public void WriteString(string text) => Host.WriteString(text);
 

@@ -30,7 +30,7 @@ public class ConsoleTests : IDisposable
 		Assert.Contains("cannot open nofile.yes", missing.Err);
 		Assert.NotEqual(0, runtime.Exit);
 		Assert.Contains("bad.yes:2: attempt to index a nil value", runtime.Err);
-		Assert.Contains("stack traceback:", runtime.Err);
+		Assert.Contains("stack traceback:\n\tbad.yes:2: in main chunk", runtime.Err);
 	}
 
 	[Fact]
