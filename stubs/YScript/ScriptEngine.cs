@@ -9,7 +9,7 @@ using YScript.Runtime;
 
 namespace YScript.Hosting;
 
-public class ScriptEngine : IScript, IDisposable
+public partial class ScriptEngine : IScript, IDisposable
 {
 	/// <summary>Chunk name of the stand-in's own Lua code; its frames are hidden from scripts.</summary>
 	internal const string PlumbingChunk = "=(yscript)";
