@@ -3,6 +3,7 @@
 using System.Globalization;
 using System.Text;
 using KeraLua;
+using YScript.Dotnet;
 using YScript.Hosting;
 using YScript.IO;
 using YScript.Runtime;
@@ -186,7 +187,10 @@ namespace YScript.Libraries
 			script.PushString(string.Join(";", new[] { "./?.dll" }.Concat(
 				new[] { "./" + PackageFolders.Current }.Concat(folders.Skip(1)).Select(f => f + "/?/?.dll"))));
 			script.SetField(-2, "dotnetpath");
-			script.Pop(1);
+			script.GetField(-1, "preload");
+			script.PushFunction(YPackModule.Open);
+			script.SetField(-2, "ypack");
+			script.Pop(2);
 			return script;
 		}
 
@@ -333,7 +337,11 @@ namespace YScript.Libraries
 			return script;
 		}
 
-		/// <summary>Opens the .NET binding: userdata holding .NET objects show their text.</summary>
+		/// <summary>
+		/// Opens the .NET binding: a .NET object handed to a script shows its public properties
+		/// (<c>obj.Property</c>) and methods (<c>obj:Method(...)</c>); a class marked
+		/// <see cref="MetaAsTypeAttribute"/> shows only the members of the type it names.
+		/// </summary>
 		public static ScriptEngine OpenDotnetLib(this ScriptEngine script)
 		{
 			var lua = script.Lua;
@@ -344,6 +352,10 @@ namespace YScript.Libraries
 				return 1;
 			});
 			lua.SetField(-2, "__tostring");
+			script.PushFunction(DotnetBinding.Index);
+			lua.SetField(-2, "__index");
+			script.PushFunction(DotnetBinding.NewIndex);
+			lua.SetField(-2, "__newindex");
 			lua.Pop(1);
 			return script;
 		}
@@ -451,7 +463,7 @@ namespace YScript.Libraries
 					return true;
 				case ScriptValueType.Number:
 					var lua = ((ScriptEngine)script).Lua;
-					return lua.IsInteger(index) ? lua.ToInteger(index) : lua.ToNumber(index);
+					return lua.IsInteger(index) ? (object)lua.ToInteger(index) : lua.ToNumber(index);
 				case ScriptValueType.String:
 					return script.ToString(index);
 				case ScriptValueType.UserData:
@@ -460,6 +472,56 @@ namespace YScript.Libraries
 					return TableToObject(script, ((ScriptEngine)script).Lua.AbsIndex(index));
 				default:
 					return null;
+			}
+		}
+
+		/// <summary>
+		/// Pushes a .NET value: null as nil, booleans, numbers and strings as themselves,
+		/// dictionaries and lists as tables, enums by name, any other object as userdata.
+		/// </summary>
+		public static void PushValue(this IScript script, object? value)
+		{
+			var lua = ((ScriptEngine)script).Lua;
+			switch (value)
+			{
+				case null:
+					script.PushNil();
+					break;
+				case bool b:
+					script.PushBool(b);
+					break;
+				case string s:
+					script.PushString(s);
+					break;
+				case Enum e:
+					script.PushString(e.ToString());
+					break;
+				case sbyte or byte or short or ushort or int or uint or long:
+					script.PushInt(Convert.ToInt64(value));
+					break;
+				case float or double or decimal or ulong:
+					lua.PushNumber(Convert.ToDouble(value));
+					break;
+				case System.Collections.IDictionary map:
+					script.PushNewTable();
+					foreach (System.Collections.DictionaryEntry entry in map)
+					{
+						PushValue(script, entry.Key);
+						PushValue(script, entry.Value);
+						lua.RawSet(-3);
+					}
+					break;
+				case System.Collections.IList list:
+					script.PushNewTable();
+					for (var i = 0; i < list.Count; i++)
+					{
+						PushValue(script, list[i]);
+						script.RawSetI(-2, i + 1);
+					}
+					break;
+				default:
+					((ScriptEngine)script).PushObject(value);
+					break;
 			}
 		}
 

@@ -207,7 +207,7 @@ public partial class ScriptEngine : IScript, IDisposable
 				return new ScriptValue(type, type == ScriptValueType.True ? "true" : "false", type == ScriptValueType.True, 0);
 			case ScriptValueType.Number:
 				return new ScriptValue(type, ToString(index),
-					_lua.IsInteger(index) ? _lua.ToInteger(index) : _lua.ToNumber(index), 0);
+					_lua.IsInteger(index) ? (object)_lua.ToInteger(index) : _lua.ToNumber(index), 0);
 			case ScriptValueType.String:
 				var text = _lua.ToString(index, false);
 				return new ScriptValue(type, text, text, 0);
