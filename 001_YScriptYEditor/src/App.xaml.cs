@@ -6,6 +6,7 @@ using YScript.YEditor.Services;
 using YScript.YEditor.ViewModels;
 using YScript.YEditor.ViewModels.Documents;
 using YScript.YEditor.Debugging;
+using YScript.YEditor.EditorScriptBinding;
 using YScript.YEditor.Services.YPack;
 
 namespace YScript.YEditor;
@@ -48,6 +49,7 @@ public partial class App : Application
 
         // ── Singleton ViewModels ──
         services.AddSingleton<MainWindowViewModel>();
+        services.AddSingleton<IEditor>(provider => provider.GetRequiredService<MainWindowViewModel>());
         services.AddSingleton<ScriptEngineConsoleViewModel>();
         services.AddSingleton<ScriptRunViewModel>();
         services.AddSingleton<DecompilerViewModel>();

@@ -60,7 +60,7 @@ public partial class SettingsDocumentViewModel : FormDocumentViewModel
     [RelayCommand]
     private void BrowseYesExecutable()
     {
-        var path = _fileService.AskOpenFile(title: "Localiser yes.exe");
+        var path = _fileService.AskOpenFile(title: "Localiser yes.exe", acceptAll: true);
         // Only a confirmed pick replaces the path; a cancelled dialog returns null and keeps the
         // current value.
         if (path != null)
