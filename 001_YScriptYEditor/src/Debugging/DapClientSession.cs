@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -53,6 +54,9 @@ public partial class DapClientSession : ObservableObject
     }
 
     public WatchService Watches { get; }
+
+    /// <summary>Titre de son panneau.</summary>
+    public string DisplayTitle => "Débogage";
 
     /// <summary>Levé lorsque le panneau de débogage doit devenir actif.</summary>
     public event EventHandler? ActivationRequested;
