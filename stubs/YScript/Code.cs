@@ -71,9 +71,29 @@ namespace YScript.Code
 			}
 			else if (match.Groups[4].Success && line <= lines.Length)
 			{
-				column = Math.Max(0, lines[line - 1].IndexOf(match.Groups[4].Value, StringComparison.Ordinal)) + 1;
+				column = ErrorColumn(lua, name, lines, line, match.Groups[4].Value, message);
 			}
 			throw new SyntaxError(message, new SourcePosition(line, column));
+		}
+
+		/// <summary>
+		/// The token can stand several times on the line: the error is at the first occurrence where
+		/// the source cut just after it gives the same error.
+		/// </summary>
+		private static int ErrorColumn(Lua lua, string name, string[] lines, int line, string token, string message)
+		{
+			var before = string.Join("\n", lines.Take(line - 1)) + (line > 1 ? "\n" : "");
+			var text = lines[line - 1];
+			var first = text.IndexOf(token, StringComparison.Ordinal);
+			for (var index = first; index >= 0; index = text.IndexOf(token, index + 1, StringComparison.Ordinal))
+			{
+				var same = lua.LoadString(before + text[..(index + token.Length)], "=" + name) != LuaStatus.OK
+				           && lua.ToString(-1, false) == message;
+				lua.Pop(1);
+				if (same)
+					return index + 1;
+			}
+			return Math.Max(0, first) + 1;
 		}
 	}
 

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using YScript.YEditor.Services.YPack;
 
 namespace YScript.Tests;
@@ -131,20 +130,23 @@ public class YPackServiceTests : IDisposable
 	[Fact]
 	public async Task InstalledPackageIsRequiredAndRunByYes()
 	{
-		var context = await ProjectWithSourcesAsync();
+		using var yes = new YesRunner();
+		var context = YPackContext.ForProject(yes.Folder);
+		Directory.CreateDirectory(Source);
+		await _service.SetSourcesAsync([new YPackSourceEntry(Source)], context);
 		var folder = Path.Combine(_files.Folder, "work", "greet");
 		_files.Write("work/greet/ypack.json", """{ "name": "greet", "version": "1.0.0" }""");
 		_files.Write("work/greet/init.yes", "return { hi = function(n) return 'hi ' .. n end }");
 		_files.Write("work/greet/command.yes", "print(greet.hi(args[1]))");
 		await _service.PackAsync(folder, Path.Combine(_files.Folder, "greet.zip"), context);
 		await _service.PublishAsync(Path.Combine(_files.Folder, "greet.zip"), context);
-		await _service.InstallAsync("greet", null, YPackInstallLevel.Current, context);
-		Assert.Contains(ZipFile.OpenRead(Path.Combine(Source, "greet-1.0.0.zip")).Entries, e => e.FullName == "command.yes");
+		var installed = await _service.InstallAsync("greet", null, YPackInstallLevel.Current, context);
+		Assert.True(installed.Success, installed.Error);
 
-		using var yes = new YesRunner();
-		var project = Path.Combine(_files.Folder, "project");
-		var command = yes.Run(null, "-e", $"package.path = '{project}/ypack_modules/?/init.yes;' .. package.path", "-l", "greet", "-e", "print(greet.hi('lib'))");
+		var command = yes.Run(null, "greet", "world");
+		var library = yes.Run(null, "-l", "greet", "-e", "print(greet.hi('lib'))");
 
-		Assert.Equal("hi lib\n", command.Out);
+		Assert.Equal("hi world\n", command.Out);
+		Assert.Equal("hi lib\n", library.Out);
 	}
 }
