@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using YScript.YEditor.Debugging;
-using YScript.YEditor.Models;
 using YScript.YEditor.Services;
 
 namespace YScript.Tests;
@@ -11,25 +10,6 @@ public class DapClientSessionTests : IDisposable
 	private readonly YesRunner _files = new();
 
 	public void Dispose() => _files.Dispose();
-
-	/// <summary>Settings that point the editor at the yes built beside the tests.</summary>
-	private sealed class BuiltYesUserService : IUserService
-	{
-		public AppSettings LoadSettings() => new()
-		{
-			YesExecutablePath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "yes.exe" : "yes")
-		};
-
-		public IList<string> LoadRecentFiles() => [];
-		public void SaveRecentFiles(IList<string> recentFiles) { }
-		public IList<string> LoadRecentProjects() => [];
-		public void SaveRecentProjects(IList<string> recentProjects) { }
-		public IList<string> LoadHistory() => [];
-		public void SaveHistory(IList<string> history) { }
-		public string GetUserTemplatesFolder() => string.Empty;
-		public string GetUserPluginsFolder() => string.Empty;
-		public void SaveSettings(AppSettings settings) { }
-	}
 
 	private static Task WaitForAsync(INotifyPropertyChanged source, Func<bool> condition)
 	{
@@ -52,7 +32,7 @@ public class DapClientSessionTests : IDisposable
 		var watches = new WatchService();
 		breakpoints.Toggle(file, 3);
 		var watch = watches.Add("t.x[1]")!;
-		var session = new DapClientSession(new BuiltYesUserService(), breakpoints, watches);
+		var session = new DapClientSession(TestUserService.WithBuiltYes(), breakpoints, watches);
 		(string File, int Line)? navigated = null;
 		session.NavigateRequested += (f, l) => navigated = (f, l);
 
@@ -78,7 +58,7 @@ public class DapClientSessionTests : IDisposable
 		var watches = new WatchService();
 		breakpoints.Toggle(file, 3);
 		var watch = watches.Add("n.field")!;
-		var session = new DapClientSession(new BuiltYesUserService(), breakpoints, watches);
+		var session = new DapClientSession(TestUserService.WithBuiltYes(), breakpoints, watches);
 
 		await session.StartAsync(file);
 		await WaitForAsync(session, () => session.IsStopped);

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using YScript.Code;
-using YScript.YEditor.Models;
 using YScript.YEditor.Services;
 using YScript.YEditor.ViewModels;
 
@@ -9,22 +8,6 @@ namespace YScript.Tests;
 /// <summary>The editor's own engine: its console, and compiling for syntax checks and the decompiler.</summary>
 public class EditorScriptingTests
 {
-	/// <summary>Keeps the console history in memory, as a user's history file would.</summary>
-	private sealed class HistoryUserService : IUserService
-	{
-		public List<string> History { get; set; } = [];
-		public IList<string> LoadHistory() => History.ToList();
-		public void SaveHistory(IList<string> history) => History = history.ToList();
-		public IList<string> LoadRecentFiles() => [];
-		public void SaveRecentFiles(IList<string> recentFiles) { }
-		public IList<string> LoadRecentProjects() => [];
-		public void SaveRecentProjects(IList<string> recentProjects) { }
-		public string GetUserTemplatesFolder() => string.Empty;
-		public string GetUserPluginsFolder() => string.Empty;
-		public AppSettings LoadSettings() => new();
-		public void SaveSettings(AppSettings settings) { }
-	}
-
 	private static ServiceProvider Services(IUserService userService) => new ServiceCollection()
 		.AddSingleton(userService)
 		.AddSingleton<IYScriptService, YScriptService>()
@@ -40,7 +23,7 @@ public class EditorScriptingTests
 	[Fact]
 	public void ConsoleRunsLinesAndKeepsItsHistoryAcrossRestarts()
 	{
-		var user = new HistoryUserService();
+		var user = new TestUserService();
 		var console = Services(user).GetRequiredService<ScriptEngineConsoleViewModel>();
 
 		Type(console, "x = 20");
@@ -67,7 +50,7 @@ public class EditorScriptingTests
 	[Fact]
 	public void CompileReportsTheSyntaxErrorPlaceAndDecompileFollowsItsOptions()
 	{
-		var scripting = Services(new HistoryUserService()).GetRequiredService<IYScriptService>();
+		var scripting = Services(new TestUserService()).GetRequiredService<IYScriptService>();
 
 		var error = Assert.Throws<SyntaxError>(() => scripting.Compile("local a = 1\nlocal b = = 2", "bad.yes"));
 		var function = scripting.Compile("local function twice(x)\n  return x * 2\nend\nprint(twice(2))", "ok.yes");

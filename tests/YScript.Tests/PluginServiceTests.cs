@@ -2,7 +2,6 @@ using System.IO.Compression;
 using Microsoft.Extensions.DependencyInjection;
 using YScript.Dotnet;
 using YScript.YEditor.EditorScriptBinding;
-using YScript.YEditor.Models;
 using YScript.YEditor.Services;
 using YScript.YEditor.Services.YPack;
 using YScript.YEditor.ViewModels;
@@ -36,20 +35,6 @@ public class PluginServiceTests : IDisposable
 		public void Quit() { }
 	}
 
-	private sealed class PluginsUserService(string folder) : IUserService
-	{
-		public string GetUserPluginsFolder() => folder;
-		public IList<string> LoadHistory() => [];
-		public void SaveHistory(IList<string> history) { }
-		public IList<string> LoadRecentFiles() => [];
-		public void SaveRecentFiles(IList<string> recentFiles) { }
-		public IList<string> LoadRecentProjects() => [];
-		public void SaveRecentProjects(IList<string> recentProjects) { }
-		public string GetUserTemplatesFolder() => folder;
-		public AppSettings LoadSettings() => new();
-		public void SaveSettings(AppSettings settings) { }
-	}
-
 	[Fact]
 	public async Task PluginInstalledLoadedWithTheEditorThenUninstalled()
 	{
@@ -69,7 +54,7 @@ public class PluginServiceTests : IDisposable
 		}
 		var editor = new RecordingEditor();
 		var services = new ServiceCollection()
-			.AddSingleton<IUserService>(new PluginsUserService(Path.Combine(_files.Folder, "plugins")))
+			.AddSingleton<IUserService>(new TestUserService { PluginsFolder = Path.Combine(_files.Folder, "plugins") })
 			.AddSingleton<IYScriptService, YScriptService>()
 			.AddSingleton<IYPackService, YPackService>()
 			.AddSingleton<IPluginService, PluginService>()
@@ -103,7 +88,7 @@ public class PluginServiceTests : IDisposable
 		_files.Write("plugins/ypack_modules/broken/ypack.json", """{ "name": "broken", "version": "1.0.0", "type": "plugin" }""");
 		_files.Write("plugins/ypack_modules/broken/init.yes", "error('boom')");
 		var services = new ServiceCollection()
-			.AddSingleton<IUserService>(new PluginsUserService(folder))
+			.AddSingleton<IUserService>(new TestUserService { PluginsFolder = folder })
 			.AddSingleton<IYScriptService, YScriptService>()
 			.AddSingleton<IYPackService, YPackService>()
 			.AddSingleton<IPluginService, PluginService>()
