@@ -171,18 +171,18 @@ public class ConsoleTests : IDisposable
 	[Fact]
 	public async Task CtrlCInterruptsTheScriptAsAnError()
 	{
-		_yes.Write("loop.yes", "print(pcall(function() while true do end end))\nio.stdout:flush()\nwhile true do end");
+		_yes.Write("loop.yes", "print('ready')\nprint(pcall(function() while true do end end))\nwhile true do end");
 		using var process = _yes.Start("loop.yes");
-		var output = process.StandardOutput.ReadToEndAsync();
 		var error = process.StandardError.ReadToEndAsync();
 
-		await Task.Delay(1500);
+		Assert.Equal("ready", await process.StandardOutput.ReadLineAsync());
+		await Task.Delay(300);
 		YesRunner.Interrupt(process);
-		await Task.Delay(700);
+		var caught = await process.StandardOutput.ReadLineAsync();
 		YesRunner.Interrupt(process);
 		Assert.True(process.WaitForExit(20_000));
 
-		Assert.Contains("false\tloop.yes:1: interrompu par l'utilisateur (Ctrl+C).", await output);
+		Assert.Equal("false\tloop.yes:2: interrompu par l'utilisateur (Ctrl+C).", caught);
 		Assert.Contains("loop.yes:3: interrompu par l'utilisateur (Ctrl+C).", await error);
 		Assert.NotEqual(0, process.ExitCode);
 	}
@@ -191,19 +191,20 @@ public class ConsoleTests : IDisposable
 	public async Task CtrlCInTheReplDropsOnlyTheRunningLine()
 	{
 		using var process = _yes.Start();
-		var output = process.StandardOutput.ReadToEndAsync();
 		var error = process.StandardError.ReadToEndAsync();
 
+		Assert.StartsWith("YScript: ", await process.StandardOutput.ReadLineAsync());
 		process.StandardInput.WriteLine("while true do end");
 		process.StandardInput.Flush();
-		await Task.Delay(1500);
+		await Task.Delay(500);
 		YesRunner.Interrupt(process);
 		process.StandardInput.WriteLine("print('alive')");
 		process.StandardInput.Close();
+		var output = await process.StandardOutput.ReadToEndAsync();
 		Assert.True(process.WaitForExit(20_000));
 
 		Assert.Contains("interrompu par l'utilisateur (Ctrl+C).", await error);
-		Assert.Contains("alive\n", await output);
+		Assert.Contains("alive\n", output);
 		Assert.Equal(0, process.ExitCode);
 	}
 

@@ -24,6 +24,7 @@ public partial class DapClientSession : ObservableObject
     private SynchronizationContext? _context;
     private DapTransport? _transport;
     private Process? _process;
+    private Task _outputPumps = Task.CompletedTask;
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(PauseCommand), nameof(StopCommand))]
@@ -105,8 +106,7 @@ public partial class DapClientSession : ObservableObject
         {
             _process = Process.Start(info)!;
             IsRunning = true;
-            _ = PumpAsync(_process.StandardOutput);
-            _ = PumpAsync(_process.StandardError);
+            _outputPumps = Task.WhenAll(PumpAsync(_process.StandardOutput), PumpAsync(_process.StandardError));
 
             var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             await pipe.ConnectAsync(10_000);
@@ -240,6 +240,8 @@ public partial class DapClientSession : ObservableObject
         }
         finally
         {
+            // The script's last output is read before the session ends: it ends with yes.
+            await _outputPumps.ConfigureAwait(false);
             Post(EndSession);
         }
     }
