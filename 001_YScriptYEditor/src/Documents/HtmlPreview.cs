@@ -22,6 +22,7 @@ public class HtmlPreview : ContentControl
 
     private readonly WebBrowser _browser = new();
     private IDialogService? _dialogService;
+    private string? _pendingHtml;
 
     public HtmlPreview()
     {
@@ -33,6 +34,11 @@ public class HtmlPreview : ContentControl
             if (_dialogService != null)
             {
                 _dialogService.DialogVisibilityChanged += DialogService_DialogVisibilityChanged;
+            }
+            if (_pendingHtml != null)
+            {
+                _browser.NavigateToString(_pendingHtml);
+                _pendingHtml = null;
             }
         };
         Unloaded += (_, _) =>
@@ -64,7 +70,16 @@ public class HtmlPreview : ContentControl
             html = head >= 0 ? html.Insert(head + "<head>".Length, baseTag) : baseTag + html;
         }
 
-        _browser.NavigateToString(html.Length == 0 ? "<html></html>" : html);
+        html = html.Length == 0 ? "<html></html>" : html;
+        // The WebBrowser navigates once it is in the window.
+        if (IsLoaded)
+        {
+            _browser.NavigateToString(html);
+        }
+        else
+        {
+            _pendingHtml = html;
+        }
     }
 
     private void Browser_Navigating(object sender, NavigatingCancelEventArgs e)

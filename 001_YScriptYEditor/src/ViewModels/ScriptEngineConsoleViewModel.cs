@@ -17,6 +17,7 @@ public partial class ScriptEngineConsoleViewModel : ContentViewModel
     private readonly IYScriptService _scriptService;
     private readonly IUserService _userService;
     private readonly SynchronizationContext? _context;
+    private readonly Thread _uiThread = Thread.CurrentThread;
     private readonly List<string> _history;
     private int _historyIndex;
     private ScriptReplEngine? _repl;
@@ -43,7 +44,7 @@ public partial class ScriptEngineConsoleViewModel : ContentViewModel
     /// <summary>Ajoute du texte à la sortie ; appelé par le moteur depuis n'importe quel thread.</summary>
     public void WriteString(string text)
     {
-        if (_context is null || _context == SynchronizationContext.Current)
+        if (_context is null || Thread.CurrentThread == _uiThread)
         {
             Output += text;
         }
