@@ -178,14 +178,13 @@ namespace YScript.Libraries
 			script.RunPlumbing(PrintCode, 1, 1);
 			script.SetGlobal("print");
 
-			var folders = PackageFolders.All(script.Host).Select(f => f.Replace('\\', '/')).ToList();
+			// The current folder, then the installed packages of each level.
+			string[] packages = ["./" + PackageFolders.Current, PackageFolders.User(script.Host).Replace('\\', '/'),
+				PackageFolders.Global.Replace('\\', '/')];
 			script.GetGlobal("package");
-			script.PushString(string.Join(";",
-				new[] { ".", "./" + PackageFolders.Current }.Concat(folders.Skip(1))
-					.SelectMany(f => new[] { f + "/?.yes", f + "/?/init.yes" })));
+			script.PushString(string.Join(";", packages.Prepend(".").SelectMany(f => new[] { f + "/?.yes", f + "/?/init.yes" })));
 			script.SetField(-2, "path");
-			script.PushString(string.Join(";", new[] { "./?.dll" }.Concat(
-				new[] { "./" + PackageFolders.Current }.Concat(folders.Skip(1)).Select(f => f + "/?/?.dll"))));
+			script.PushString(string.Join(";", packages.Select(f => f + "/?/?.dll").Prepend("./?.dll")));
 			script.SetField(-2, "dotnetpath");
 			script.GetField(-1, "preload");
 			script.PushFunction(YPackModule.Open);
@@ -360,7 +359,7 @@ namespace YScript.Libraries
 			return script;
 		}
 
-		public static ScriptStatus ToScriptStatus(this Exception? error) => error.ToStatus();
+		public static ScriptStatus ToScriptStatus(this Exception? error) => error == null ? ScriptStatus.OK : ScriptStatus.ErrorRun;
 
 		private static void AddFunction(ScriptEngine script, string name, ExternalFunction function)
 		{
@@ -551,10 +550,6 @@ namespace YScript.Libraries
 		public static string User(IScriptHost host) => Path.Combine(host.UserPath, "lorlarel", "yscript", "packages");
 
 		public static string Global => Path.Combine(Path.GetDirectoryName(typeof(ScriptEngine).Assembly.Location)!, "packages");
-
-		/// <summary>Current (full path), user and global, in the order that require looks.</summary>
-		public static IEnumerable<string> All(IScriptHost host) =>
-			[Path.GetFullPath(Current), User(host), Global];
 	}
 }
 

@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Text;
 using KeraLua;
+using YScript.Libraries;
 using YScript.Runtime;
 
 namespace YScript.Hosting;
@@ -280,7 +281,7 @@ public partial class ScriptEngine : IScript, IDisposable
 		var top = _lua.GetTop();
 		var status = (ScriptStatus)_lua.LoadFile(fileName);
 		if (status == ScriptStatus.OK)
-			status = PCall(0, out _).ToStatus();
+			status = PCall(0, out _).ToScriptStatus();
 		if (status == ScriptStatus.OK)
 			_lua.SetTop(top);
 		return status;
@@ -497,9 +498,4 @@ public partial class ScriptEngine : IScript, IDisposable
 		LuaType.UserData => ScriptValueType.UserData,
 		_ => ScriptValueType.Thread
 	};
-}
-
-internal static class StatusExtensions
-{
-	public static ScriptStatus ToStatus(this Exception? error) => error == null ? ScriptStatus.OK : ScriptStatus.ErrorRun;
 }

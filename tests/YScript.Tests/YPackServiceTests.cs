@@ -77,7 +77,7 @@ public class YPackServiceTests : IDisposable
 	}
 
 	[Fact]
-	public async Task InstallsAtTheUserAndGlobalLevelsWhereRequireLooks()
+	public async Task InstallsAndRemovesAtTheUserAndGlobalLevels()
 	{
 		var context = await ProjectWithSourcesAsync();
 		var name = "lvl" + Guid.NewGuid().ToString("N")[..8];
