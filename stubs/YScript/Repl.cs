@@ -16,6 +16,8 @@ public class ScriptReplEngine(IScript script)
 	private readonly List<string> _history = [];
 	private int _historyIndex;
 	private string _buffer = string.Empty;
+	/// <summary>Set when the session starts inside a running script: the lines run in its scope.</summary>
+	private int? _scopeDepth;
 
 	public IScript Script { get; } = script;
 
@@ -40,6 +42,7 @@ public class ScriptReplEngine(IScript script)
 
 	public void StartSession()
 	{
+		_scopeDepth = ((ScriptEngine)Script).ScriptFrameDepth();
 		ResetInput();
 		DisplayPrompt();
 	}
@@ -81,7 +84,11 @@ public class ScriptReplEngine(IScript script)
 		}
 
 		if (status == ScriptStatus.OK)
+		{
+			if (_scopeDepth is { } depth)
+				((ScriptEngine)Script).SetScope(depth);
 			result = Run();
+		}
 		else
 		{
 			ShowError();

@@ -17,7 +17,10 @@ public partial class ScriptEngine : IScript, IDisposable
 	internal const string ObjectMeta = "yscript.object";
 
 	private const string PlumbingCode = """
-		local sethook, traceback = ...
+		local debug = ...
+		local sethook, traceback, getinfo = debug.sethook, debug.traceback, debug.getinfo
+		local getlocal, setlocal, getupvalue, setupvalue = debug.getlocal, debug.setlocal, debug.getupvalue, debug.setupvalue
+		local G = _ENV
 		local last
 		local function handler(message)
 			last = traceback("", 2):gsub("^\n", ""):gsub("\n[^\n]*%(yscript%)[^\n]*", "")
@@ -42,7 +45,51 @@ public partial class ScriptEngine : IScript, IDisposable
 				if not ok then error(message, 2) end
 			end, mask, count)
 		end
-		return wrap, hook, handler, takelast
+		-- An environment that reads and writes the locals, then the upvalues, of the frame at
+		-- `depth` from the bottom of the stack, then the globals.
+		local function scope(depth)
+			local function find(level, name)
+				local where
+				local i = 1
+				while true do
+					local n = getlocal(level + 1, i)
+					if not n then break end
+					if n == name then where = i end
+					i = i + 1
+				end
+				if where then return "local", where end
+				local f = getinfo(level + 1, "f").func
+				i = 1
+				while true do
+					local n = getupvalue(f, i)
+					if not n then break end
+					if n == name then return "upvalue", i, f end
+					i = i + 1
+				end
+			end
+			local function target()
+				local bottom = 2
+				while getinfo(bottom + 1, "l") do bottom = bottom + 1 end
+				return bottom - depth - 1
+			end
+			return setmetatable({}, {
+				__index = function(_, name)
+					local level = target()
+					local kind, i, f = find(level, name)
+					if kind == "local" then return select(2, getlocal(level, i)) end
+					if kind == "upvalue" then return select(2, getupvalue(f, i)) end
+					return G[name]
+				end,
+				__newindex = function(_, name, value)
+					local level = target()
+					local kind, i, f = find(level, name)
+					if kind == "local" then setlocal(level, i, value)
+					elseif kind == "upvalue" then setupvalue(f, i, value)
+					else G[name] = value end
+				end
+			})
+		end
+		return wrap, hook, handler, takelast, scope
 		""";
 
 	private static readonly ConcurrentDictionary<IntPtr, ScriptEngine> Engines = new();
@@ -57,6 +104,7 @@ public partial class ScriptEngine : IScript, IDisposable
 	private readonly int _hookRef;
 	private readonly int _handlerRef;
 	private readonly int _takeLastRef;
+	private readonly int _scopeRef;
 	private readonly int _dispatchRef;
 	private HookFunction? _countHook;
 	private HookEvents _countMask;
@@ -79,12 +127,10 @@ public partial class ScriptEngine : IScript, IDisposable
 		_lua.OpenDebugLibrary();
 		_lua.SetTop(top);
 		_lua.GetGlobal("debug");
-		_lua.GetField(-1, "sethook");
-		_lua.GetField(-2, "traceback");
-		_lua.Remove(-3);
 		_lua.PushNil();
 		_lua.SetGlobal("debug");
-		RunPlumbing(PlumbingCode, 2, 4);
+		RunPlumbing(PlumbingCode, 1, 5);
+		_scopeRef = _lua.Ref(LuaRegistry.Index);
 		_takeLastRef = _lua.Ref(LuaRegistry.Index);
 		_handlerRef = _lua.Ref(LuaRegistry.Index);
 		_hookRef = _lua.Ref(LuaRegistry.Index);
@@ -387,6 +433,31 @@ public partial class ScriptEngine : IScript, IDisposable
 		if ((main._debugMask & hookEvent) != 0)
 			main._debugHook?.Invoke(engine, debug);
 		return 0;
+	}
+
+	/// <summary>
+	/// How far from the bottom of the stack the script's innermost frame is (a place that stays
+	/// while the frame lives); null when no script is running.
+	/// </summary>
+	internal int? ScriptFrameDepth()
+	{
+		var levels = ScriptLevels();
+		if (levels.Count == 0)
+			return null;
+		var total = levels[^1] + 1;
+		for (var ar = new LuaDebug(); _lua.GetStack(total, ref ar) != 0; total++)
+		{
+		}
+		return total - 1 - levels[0];
+	}
+
+	/// <summary>Runs the function on top in the scope of the frame at <paramref name="depth"/> (see ScriptFrameDepth).</summary>
+	internal void SetScope(int depth)
+	{
+		_lua.RawGetInteger(LuaRegistry.Index, _main._scopeRef);
+		_lua.PushInteger(depth);
+		_lua.Call(1, 1);
+		_lua.SetUpValue(-2, 1);
 	}
 
 	/// <summary>Real stack levels of the script's frames, innermost first, without the plumbing.</summary>

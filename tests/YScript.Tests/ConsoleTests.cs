@@ -156,16 +156,16 @@ public class ConsoleTests : IDisposable
 	}
 
 	[Fact]
-	public void DebugDebugOpensAPromptUntilCont()
+	public void DebugDebugOpensAPromptInTheCurrentScopeUntilCont()
 	{
-		_yes.Write("d.yes", "x = 1\ndebug.debug()\nprint('after', x)");
+		_yes.Write("d.yes", "x = 1\nlocal function f(a)\n  local secret = a * 2\n  debug.debug()\n  print('after', x, secret)\nend\nf(5)");
 
-		var (exit, output, _) = _yes.Run("print('inside', x)\nx = 2\ncont\n", "d.yes");
+		var (exit, output, _) = _yes.Run("print('inside', x, a, secret)\nx = 2\nsecret = 99\ncont\n", "d.yes");
 
 		Assert.Equal(0, exit);
 		Assert.Contains("debug> ", output);
-		Assert.Contains("inside\t1\n", output);
-		Assert.Contains("after\t2\n", output);
+		Assert.Contains("inside\t1\t5\t10\n", output);
+		Assert.Contains("after\t2\t99\n", output);
 	}
 
 	[Fact]
