@@ -40,13 +40,31 @@ public class DapTests : IDisposable
 		return process;
 	}
 
-	private async Task<JsonObject> RequestAsync(string command, JsonObject? arguments = null)
+	/// <summary>Sends a request and returns its response, whether it succeeded or not.</summary>
+	private async Task<JsonObject> ResponseAsync(string command, JsonObject? arguments = null)
 	{
 		var seq = _transport!.NextSeq();
 		_transport.SendMessage(DapProtocol.Request(seq, command, arguments));
-		var response = await NextAsync(m => (string?)m["type"] == "response" && (int?)m["request_seq"] == seq);
+		return await NextAsync(m => (string?)m["type"] == "response" && (int?)m["request_seq"] == seq);
+	}
+
+	private async Task<JsonObject> RequestAsync(string command, JsonObject? arguments = null)
+	{
+		var response = await ResponseAsync(command, arguments);
 		Assert.True((bool)response["success"]!, response.ToJsonString());
 		return response;
+	}
+
+	private JsonObject BreakpointAt(int line) => new()
+	{
+		["source"] = new JsonObject { ["path"] = Path.Combine(_yes.Folder, "t.yes") },
+		["breakpoints"] = new JsonArray { new JsonObject { ["line"] = line } }
+	};
+
+	private async Task InitializeAndLaunchAsync(bool stopOnEntry)
+	{
+		await RequestAsync("initialize");
+		await RequestAsync("launch", new JsonObject { ["stopOnEntry"] = stopOnEntry });
 	}
 
 	/// <summary>The next message that matches, keeping the others for later waits.</summary>
@@ -84,11 +102,7 @@ public class DapTests : IDisposable
 		await RequestAsync("initialize");
 		await EventAsync("initialized");
 		await RequestAsync("launch", new JsonObject { ["stopOnEntry"] = true });
-		var breakpoints = await RequestAsync("setBreakpoints", new JsonObject
-		{
-			["source"] = new JsonObject { ["path"] = Path.Combine(_yes.Folder, "t.yes") },
-			["breakpoints"] = new JsonArray { new JsonObject { ["line"] = 3 } }
-		});
+		var breakpoints = await RequestAsync("setBreakpoints", BreakpointAt(3));
 		Assert.True((bool)breakpoints["body"]!["breakpoints"]![0]!["verified"]!);
 		await RequestAsync("configurationDone");
 		await StoppedLineAsync("entry");
@@ -141,8 +155,7 @@ public class DapTests : IDisposable
 		using var process = await StartAsync("local x = 1\nerror('bad')");
 		var error = process.StandardError.ReadToEndAsync();
 
-		await RequestAsync("initialize");
-		await RequestAsync("launch");
+		await InitializeAndLaunchAsync(stopOnEntry: false);
 		await RequestAsync("configurationDone");
 		var exited = await EventAsync("exited");
 		await RequestAsync("disconnect");
@@ -160,13 +173,8 @@ public class DapTests : IDisposable
 		using var process = await StartAsync("for i = 1, 3 do\n  print(i)\nend");
 		var output = process.StandardOutput.ReadToEndAsync();
 
-		await RequestAsync("initialize");
-		await RequestAsync("launch", new JsonObject { ["stopOnEntry"] = true });
-		await RequestAsync("setBreakpoints", new JsonObject
-		{
-			["source"] = new JsonObject { ["path"] = Path.Combine(_yes.Folder, "t.yes") },
-			["breakpoints"] = new JsonArray { new JsonObject { ["line"] = 2 } }
-		});
+		await InitializeAndLaunchAsync(stopOnEntry: true);
+		await RequestAsync("setBreakpoints", BreakpointAt(2));
 		await RequestAsync("configurationDone");
 		await EventAsync("stopped");
 		await RequestAsync("disconnect");
@@ -181,22 +189,15 @@ public class DapTests : IDisposable
 	{
 		using var process = await StartAsync("local t = 5\nprint(t)");
 
-		await RequestAsync("initialize");
-		await RequestAsync("launch", new JsonObject { ["stopOnEntry"] = true });
+		await InitializeAndLaunchAsync(stopOnEntry: true);
 		await RequestAsync("configurationDone");
 		await EventAsync("stopped");
 		await RequestAsync("next");
 		await EventAsync("stopped");
 
-		var seq = _transport!.NextSeq();
-		_transport.SendMessage(DapProtocol.Request(seq, "frobnicate"));
-		var unknown = await NextAsync(m => (int?)m["request_seq"] == seq);
-		seq = _transport.NextSeq();
-		_transport.SendMessage(DapProtocol.Request(seq, "evaluate", new JsonObject { ["expression"] = "t + 1" }));
-		var unsupported = await NextAsync(m => (int?)m["request_seq"] == seq);
-		seq = _transport.NextSeq();
-		_transport.SendMessage(DapProtocol.Request(seq, "evaluate", new JsonObject { ["expression"] = "t.x" }));
-		var notTable = await NextAsync(m => (int?)m["request_seq"] == seq);
+		var unknown = await ResponseAsync("frobnicate");
+		var unsupported = await ResponseAsync("evaluate", new JsonObject { ["expression"] = "t + 1" });
+		var notTable = await ResponseAsync("evaluate", new JsonObject { ["expression"] = "t.x" });
 
 		Assert.False((bool)unknown["success"]!);
 		Assert.False((bool)unsupported["success"]!);
