@@ -355,12 +355,7 @@ public partial class ScriptEngine : IScript, IDisposable
 
 	public void WriteString(string text) => Host.WriteString(text);
 
-	internal string ErrorText(int index) =>
-		ToString(index) ?? ToUserData(index) switch
-		{
-			Exception e => e.Message,
-			_ => $"(objet d'erreur de type {_lua.TypeName(index)})"
-		};
+	internal string ErrorText(int index) => ToString(index) ?? $"(objet d'erreur de type {_lua.TypeName(index)})";
 
 	// ── Debugging ──
 
