@@ -29,6 +29,7 @@ internal static class ConsoleLineReader
 		var cursor = 0;
 		var startLeft = Console.CursorLeft;
 		var startTop = Console.CursorTop;
+		var shown = 0;
 		var previousControlC = Console.TreatControlCAsInput;
 		Console.TreatControlCAsInput = true;
 		try
@@ -65,31 +66,31 @@ internal static class ConsoleLineReader
 						{
 							text.Remove(cursor - 1, 1);
 							cursor--;
-							Render(startLeft, startTop, text, cursor);
+							Render(startLeft, ref startTop, text, cursor, ref shown);
 						}
 						continue;
 					case ConsoleKey.Delete:
 						if (cursor < text.Length)
 						{
 							text.Remove(cursor, 1);
-							Render(startLeft, startTop, text, cursor);
+							Render(startLeft, ref startTop, text, cursor, ref shown);
 						}
 						continue;
 					case ConsoleKey.LeftArrow:
 						cursor = Math.Max(0, cursor - 1);
-						Render(startLeft, startTop, text, cursor);
+						Render(startLeft, ref startTop, text, cursor, ref shown);
 						continue;
 					case ConsoleKey.RightArrow:
 						cursor = Math.Min(text.Length, cursor + 1);
-						Render(startLeft, startTop, text, cursor);
+						Render(startLeft, ref startTop, text, cursor, ref shown);
 						continue;
 					case ConsoleKey.Home:
 						cursor = 0;
-						Render(startLeft, startTop, text, cursor);
+						Render(startLeft, ref startTop, text, cursor, ref shown);
 						continue;
 					case ConsoleKey.End:
 						cursor = text.Length;
-						Render(startLeft, startTop, text, cursor);
+						Render(startLeft, ref startTop, text, cursor, ref shown);
 						continue;
 					// History lookups leave the buffer untouched when the previous entry is null.
 					case ConsoleKey.UpArrow:
@@ -101,7 +102,7 @@ internal static class ConsoleLineReader
 							text.Clear();
 							text.Append(previous);
 							cursor = text.Length;
-							Render(startLeft, startTop, text, cursor);
+							Render(startLeft, ref startTop, text, cursor, ref shown);
 						}
 						continue;
 					}
@@ -115,7 +116,7 @@ internal static class ConsoleLineReader
 						if (next != null)
 							text.Append(next);
 						cursor = text.Length;
-						Render(startLeft, startTop, text, cursor);
+						Render(startLeft, ref startTop, text, cursor, ref shown);
 						continue;
 					}
 				}
@@ -125,7 +126,7 @@ internal static class ConsoleLineReader
 				{
 					text.Insert(cursor, key.KeyChar);
 					cursor++;
-					Render(startLeft, startTop, text, cursor);
+					Render(startLeft, ref startTop, text, cursor, ref shown);
 				}
 			}
 		}
@@ -138,23 +139,27 @@ internal static class ConsoleLineReader
 	}
 
 	/// <summary>
-	/// Redraws the whole line from its starting cell, blanks the rest of the current row, then
-	/// places the cursor with wrap. E.g. width 80, startLeft 2, cursor 100: offset 102 gives left
-	/// 22 and one row down.
+	/// Redraws the whole line from its starting cell, blanks what is left of the longer line drawn
+	/// before (<paramref name="shown"/> characters) and the rest of the current row, then places
+	/// the cursor with wrap. E.g. width 80, startLeft 2, cursor 100: offset 102 gives left 22 and
+	/// one row down. When the write scrolls the buffer, <paramref name="startTop"/> moves up with
+	/// the line.
 	/// </summary>
-	private static void Render(int startLeft, int startTop, StringBuilder text, int cursor)
+	private static void Render(int startLeft, ref int startTop, StringBuilder text, int cursor, ref int shown)
 	{
 		Console.CursorVisible = false;
 		try
 		{
 			Console.SetCursorPosition(startLeft, startTop);
-			Console.Write(text.ToString());
-			// Only the rest of the last row is blanked, so when a line shrinks across a wrap, its
-			// old characters on an earlier row can remain.
+			var line = text.ToString().PadRight(shown);
+			shown = text.Length;
+			Console.Write(line);
 			var width = Console.WindowWidth;
 			var remaining = width - Console.CursorLeft;
 			if (remaining > 0)
 				Console.Write(new string(' ', remaining));
+			// The row where the write ended, less the rows it wrapped over, is where the line starts.
+			startTop = Console.CursorTop - (startLeft + line.Length + Math.Max(remaining, 0) - Console.CursorLeft) / width;
 			var offset = startLeft + cursor;
 			var left = offset % width;
 			var top = startTop + offset / width;

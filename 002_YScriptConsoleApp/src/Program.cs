@@ -74,12 +74,11 @@ internal class Program
 
 	private static void PrintScriptError(IScript script)
 	{
-		// Needs the message and the value below it; when that value is a .NET exception, the
-		// message is replaced by its full text.
-		if (script.Top() >= 2)
+		// When the error on top is a .NET exception, it is replaced by its full text.
+		if (script.Top() >= 1)
 		{
 			// L'erreur reçue via pcall peut être une exception .NET
-			if (script.ToUserData(-2) is Exception ex)
+			if (script.ToUserData(-1) is Exception ex)
 			{
 				script.Pop(1);
 				script.PushString(ex.ToString());

@@ -90,6 +90,57 @@ public class ConsoleTests : IDisposable
 		Assert.Contains("stdin:1: oops", error);
 	}
 
+	/// <summary>In a terminal (tmux, 30 columns by 6 rows) the REPL reads and redraws the line key by key.</summary>
+	[Fact]
+	public void ReplInATerminalRedrawsALineThatWrapsOnTheLastRowThenShrinks()
+	{
+		var socket = "yes-" + Guid.NewGuid().ToString("N");
+		string Tmux(params string[] args)
+		{
+			var info = new System.Diagnostics.ProcessStartInfo("tmux") { RedirectStandardOutput = true };
+			info.ArgumentList.Add("-L");
+			info.ArgumentList.Add(socket);
+			foreach (var arg in args)
+				info.ArgumentList.Add(arg);
+			using var tmux = System.Diagnostics.Process.Start(info)!;
+			var output = tmux.StandardOutput.ReadToEnd();
+			tmux.WaitForExit();
+			return output;
+		}
+		string[] Rows(Func<string[], bool> ready)
+		{
+			var deadline = DateTime.UtcNow.AddSeconds(20);
+			string[] rows;
+			do
+			{
+				Thread.Sleep(100);
+				rows = Tmux("capture-pane", "-p").Split('\n');
+			} while (!ready(rows) && DateTime.UtcNow < deadline);
+			return rows[4..6];
+		}
+
+		try
+		{
+			Tmux("new-session", "-d", "-x", "30", "-y", "6", "-c", _yes.Folder, "env", "HOME=" + _yes.Home,
+				"XDG_CONFIG_HOME=" + Path.Combine(_yes.Home, ".config"), Path.Combine(AppContext.BaseDirectory, "yes"));
+			Rows(rows => rows[4] == ">");
+			Tmux("send-keys", "x=1", "Enter", "x=2", "Enter");
+			Assert.Equal(["> x=2", ">"], Rows(rows => rows[5] == ">"));
+
+			Tmux("send-keys", "-l", "print('abcdefghijklmnopqrstuvwxyz0123456789')");
+			Assert.Equal(["> print('abcdefghijklmnopqrstu", "vwxyz0123456789')"], Rows(rows => rows[5] == "vwxyz0123456789')"));
+			Tmux(["send-keys", .. Enumerable.Repeat("BSpace", 20)]);
+			Assert.Equal(["> print('abcdefghijklmnopqr", ""], Rows(rows => rows[4].EndsWith("pqr")));
+			Tmux("send-keys", "-l", "')");
+			Tmux("send-keys", "Enter");
+			Assert.Equal(["abcdefghijklmnopqr", ">"], Rows(rows => rows[5] == ">"));
+		}
+		finally
+		{
+			Tmux("kill-server");
+		}
+	}
+
 	[Fact]
 	public void DebugModeShowsTheTracebackOfReplErrors()
 	{

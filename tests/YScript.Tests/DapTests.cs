@@ -131,6 +131,8 @@ public class DapTests : IDisposable
 		await RequestAsync("stepIn");
 		Assert.Equal(2, await StoppedLineAsync("step"));
 		await RequestAsync("stepOut");
+		Assert.Equal(3, await StoppedLineAsync("breakpoint"));
+		await RequestAsync("stepOut");
 		Assert.Equal(7, await StoppedLineAsync("step"));
 
 		await RequestAsync("continue");

@@ -740,8 +740,10 @@ namespace YScript.ConsoleApp.Dap
 			{
 				status = YScript.Libraries.Auxiliary.ScriptAuxiliary.DoFile(this._script, _program);
 			}
-			catch (Exception)
+			catch (Exception error)
 			{
+				// Left on the stack as the error that PrintScriptError reports.
+				this._script.PushString(error.ToString());
 				status = ScriptStatus.ErrorRun;
 			}
 			finally
@@ -773,7 +775,7 @@ namespace YScript.ConsoleApp.Dap
 		{
 			// An error carried as an Exception in userdata is replaced by its text before the
 			// traceback is built.
-			if (this._script.Top() >= 2 && this._script.ToUserData(-2) is Exception error)
+			if (this._script.Top() >= 1 && this._script.ToUserData(-1) is Exception error)
 			{
 				this._script.Pop(1);
 				this._script.PushString(error.ToString());
@@ -823,10 +825,10 @@ namespace YScript.ConsoleApp.Dap
 			{
 				bool atBreakpoint = false;
 
-				if (snapshot == RunMode.Running)
+				if (snapshot != RunMode.StepInto)
 				{
-					// Line and source are loaded only in Running, the only mode that checks
-					// breakpoints.
+					// Breakpoints are checked in every mode that can run past them; a step into
+					// stops on the next line anyway.
 					debug.LoadInfos(DebugInfosKind.CallLine);
 
 					if (TryGetFrameSourcePath(debug, out string? sourcePath))
