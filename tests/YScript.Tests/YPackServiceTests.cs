@@ -1,4 +1,5 @@
 using YScript.YEditor.Services.YPack;
+using YScript.YEditor.ViewModels.Documents;
 
 namespace YScript.Tests;
 
@@ -66,6 +67,10 @@ public class YPackServiceTests : IDisposable
 		Assert.Equal(YPackInstallLevel.Current, info.Value!.Level);
 		Assert.Equal("# hello 1.0.0", (await _service.GetDocAsync("hello", context)).Value);
 		Assert.Equal("# tools 2.0.0", (await _service.GetPluginDocAsync("tools", context)).Value);
+		var page = MarkdownHtmlRenderer.RenderPage("# hello\n\n<script>alert(1)</script>\n\nSee <b>this</b>.");
+		Assert.Contains("<h1 id=\"hello\">hello</h1>", page);
+		Assert.Contains("&lt;script&gt;alert(1)&lt;/script&gt;", page);
+		Assert.DoesNotContain("<b>", page);
 
 		await PublishAsync(context, "hello", "1.1.0");
 		var updated = await _service.UpdateAsync("hello", YPackInstallLevel.Current, context);

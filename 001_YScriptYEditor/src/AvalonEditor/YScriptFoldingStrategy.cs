@@ -59,7 +59,13 @@ public class YScriptFoldingStrategy : IFoldingStrategy
                     i++;
 
                 var word = text.Substring(start, i - start);
-                if (word is "function" or "do" or "then" or "repeat")
+                // An elseif's then goes on with the block its if opened: it takes off the marker
+                // the elseif pushed instead of opening a block of its own.
+                if (word == "then" && stack.Count > 0 && stack.Peek().Keyword == "elseif")
+                {
+                    stack.Pop();
+                }
+                else if (word is "function" or "do" or "then" or "repeat" or "elseif")
                 {
                     // Nested openers all push, so a "while ... do" or "if ... then" folds from its
                     // do or then keyword.

@@ -131,7 +131,7 @@ namespace YScript.YEditor.ViewModels
             };
             // Nothing is redirected or tracked here, so StopScript cannot reach this window.
             // `pause` keeps the window open.
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
         }
 
         private async Task PumpStreamAsync(StreamReader reader)

@@ -268,7 +268,17 @@ namespace YScript.YEditor.ViewModels
 
 			// Watcher events arrive on a worker thread, so the check and any reload are moved to
 			// the UI thread, where the document text, FileName and dialogs are read.
-			Application.Current.Dispatcher.Invoke( () => HandleExternalChangeAsync() );
+			Application.Current.Dispatcher.Invoke( async () =>
+			{
+				try
+				{
+					await HandleExternalChangeAsync();
+				}
+				catch( Exception exception )
+				{
+					await DialogService.DisplayErrorAsync( exception, "Echec du rechargement du fichier" );
+				}
+			} );
 		}
 
 		private async Task HandleExternalChangeAsync()
