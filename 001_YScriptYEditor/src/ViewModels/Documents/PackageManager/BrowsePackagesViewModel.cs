@@ -4,20 +4,18 @@ using CommunityToolkit.Mvvm.Input;
 using YScript.YEditor.Services;
 using YScript.YEditor.Services.YPack;
 
-#nullable enable
-
 namespace YScript.YEditor.ViewModels.Documents.PackageManager;
 
 /// <summary>Sous-composant du gestionnaire de paquets YPack : recherche de paquets et consultation de leur documentation.</summary>
-public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposable
+public partial class BrowsePackagesViewModel : ObservableObject, IDisposable
 {
     private readonly PackageManagerDocumentViewModel _owner;
     private readonly IYPackService _packService;
     private readonly IDialogService _dialogService;
-    private System.Threading.CancellationTokenSource? _searchCts;
-    private System.Threading.CancellationTokenSource? _detailsCts;
+    private CancellationTokenSource? _searchCts;
+    private CancellationTokenSource? _detailsCts;
 
-    public System.Collections.Generic.IReadOnlyList<YPackInstallLevel> InstallLevels { get; } = System.Enum.GetValues<YPackInstallLevel>();
+    public IReadOnlyList<YPackInstallLevel> InstallLevels { get; } = Enum.GetValues<YPackInstallLevel>();
 
     [ObservableProperty] private string _searchQuery = string.Empty;
     /// <summary>
@@ -61,7 +59,7 @@ public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposa
     }
 
     /// <summary>Charge la liste des sources configurées et lance la recherche par défaut.</summary>
-    public async System.Threading.Tasks.Task LoadSourcesAsync()
+    public async Task LoadSourcesAsync()
     {
         var result = await _packService.GetSourcesAsync(_owner.PackContext);
 
@@ -84,30 +82,30 @@ public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposa
         // If the option was not already AllSourcesOption, its change hook starts a search too; the
         // call below cancels that one, so only one survives.
         SelectedSourceOption = AllSourcesOption;
-        StartSearch(System.TimeSpan.Zero);
+        StartSearch(TimeSpan.Zero);
     }
 
     /// <summary>
     /// Each keystroke restarts a 400 ms wait, so only a pause in typing triggers the search.
     /// </summary>
-    partial void OnSearchQueryChanged(string value) => StartSearch(System.TimeSpan.FromMilliseconds(400));
+    partial void OnSearchQueryChanged(string value) => StartSearch(TimeSpan.FromMilliseconds(400));
 
-    partial void OnSelectedSourceOptionChanged(YPackSourceOption value) => StartSearch(System.TimeSpan.Zero);
+    partial void OnSelectedSourceOptionChanged(YPackSourceOption value) => StartSearch(TimeSpan.Zero);
 
     /// <summary>Annule toute recherche en cours et en planifie une nouvelle (avec un délai éventuel).</summary>
-    private async void StartSearch(System.TimeSpan delay)
+    private async void StartSearch(TimeSpan delay)
     {
         // Each call supersedes the previous one: cancelling its token makes the older run drop its
         // result and leave IsSearching to this one.
         _searchCts?.Cancel();
-        var cts = new System.Threading.CancellationTokenSource();
+        var cts = new CancellationTokenSource();
         _searchCts = cts;
 
         try
         {
-            await System.Threading.Tasks.Task.Delay(delay, cts.Token);
+            await Task.Delay(delay, cts.Token);
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             return;
         }
@@ -119,7 +117,7 @@ public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposa
         }
     }
 
-    private async System.Threading.Tasks.Task SearchAsync(System.Threading.CancellationToken cancellation)
+    private async Task SearchAsync(CancellationToken cancellation)
     {
         IsSearching = true;
         try
@@ -143,11 +141,11 @@ public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposa
             // Per-source errors do not hide the other results; two errors give "A : m1 ; B : m2".
             var hasSourceErrors = result.Value.Errors.Count > 0;
             StatusMessage = hasSourceErrors
-                ? string.Join(" ; ", System.Linq.Enumerable.Select(result.Value.Errors, e => $"{e.Source} : {e.Message}"))
+                ? string.Join(" ; ", result.Value.Errors.Select(e => $"{e.Source} : {e.Message}"))
                 : null;
             StatusIsError = hasSourceErrors;
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
         }
         finally
@@ -189,7 +187,7 @@ public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposa
     private async void StartLoadDetails()
     {
         _detailsCts?.Cancel();
-        var cts = new System.Threading.CancellationTokenSource();
+        var cts = new CancellationTokenSource();
         _detailsCts = cts;
 
         // Cleared before the null check so that deselecting empties the panel.
@@ -209,7 +207,7 @@ public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposa
             // without a level.
             var infoTask = _packService.GetInfoAsync(selected.Name, _owner.PackContext, SelectedLevel, cts.Token);
             var docTask = _packService.GetDocAsync(selected.Name, _owner.PackContext, level: null, cts.Token);
-            await System.Threading.Tasks.Task.WhenAll(infoTask, docTask);
+            await Task.WhenAll(infoTask, docTask);
 
             // A newer selection or level change cancelled this load; its results would be stale.
             if (cts.IsCancellationRequested)
@@ -223,7 +221,7 @@ public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposa
             // A failed documentation fetch is still shown as a page, carrying the error text.
             DetailsDocumentation = docTask.Result.Success ? docTask.Result.Value : $"(documentation indisponible : {docTask.Result.Error})";
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
         }
         finally
@@ -243,7 +241,7 @@ public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposa
     private bool CanInstall() => SelectedResult != null && !IsSelectedInstalled && !IsInstalling;
 
     [RelayCommand(CanExecute = nameof(CanInstall))]
-    private async System.Threading.Tasks.Task InstallAsync()
+    private async Task InstallAsync()
     {
         // The command can still be run directly, bypassing CanInstall.
         if (SelectedResult == null)
@@ -258,7 +256,7 @@ public partial class BrowsePackagesViewModel : ObservableObject, System.IDisposa
             var result = await _packService.InstallAsync(SelectedResult.Name, SelectedResult.Version, SelectedLevel, _owner.PackContext, SelectedSourceOption.Url);
             if (!result.Success)
             {
-                await _dialogService.DisplayErrorAsync(new System.InvalidOperationException(result.Error), "Installation du paquet");
+                await _dialogService.DisplayErrorAsync(new InvalidOperationException(result.Error), "Installation du paquet");
                 return;
             }
 
