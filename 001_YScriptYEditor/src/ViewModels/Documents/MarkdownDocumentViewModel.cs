@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Markdig;
 using YScript.YEditor.Services;
@@ -60,9 +59,8 @@ public partial class MarkdownDocumentViewModel : TextDocumentViewModel
             // The text is read on the calling thread before the background task starts, so the
             // render works on a snapshot and never touches the document off-thread.
             string source = this.Document.Text;
-            (string? html, Exception? error, TimeSpan elapsed) = await Task.Run(() =>
+            (string? html, Exception? error) = await Task.Run(() =>
             {
-                Stopwatch timer = Stopwatch.StartNew();
                 string? result = null;
                 Exception? failure = null;
                 try
@@ -74,8 +72,7 @@ public partial class MarkdownDocumentViewModel : TextDocumentViewModel
                     failure = exception;
                 }
 
-                timer.Stop();
-                return (result, failure, timer.Elapsed);
+                return (result, failure);
             });
 
             // A failed render shows the base exception's message in the preview rather than
