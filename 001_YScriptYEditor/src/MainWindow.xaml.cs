@@ -172,7 +172,7 @@ namespace YScript.YEditor
 
         private void DockingManager_DocumentClosing(object? sender, DocumentClosingEventArgs e)
         {
-            if (((LayoutContent)e.Document).Content is not DocumentViewModel document)
+            if (e.Document.Content is not DocumentViewModel document)
             {
                 return;
             }
