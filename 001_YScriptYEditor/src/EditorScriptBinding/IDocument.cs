@@ -5,7 +5,7 @@ public interface IDocument
     string Title { get; set; }
 
     /// <summary>
-    /// ex.) .csv, .md, .ys
+    /// The name of the file type, e.g. Text, YScript or Markdown.
     /// </summary>
     string FileType { get; }
 

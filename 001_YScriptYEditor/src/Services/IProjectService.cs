@@ -14,11 +14,11 @@ public interface IProjectService
     /// </summary>
     ProjectContext CreateProject(string folderPath, ProjectType projectType, bool createYPackManifest);
     /// <summary>
-    /// Changes is including a startup file into a project.
+    /// Sets the project's startup file, given relative to the project root.
     /// </summary>
     void SetStartupFile(ProjectContext context, string relativePath);
     /// <summary>
-    /// Resolves is project startup file from project config.
+    /// The full path of the project's startup file, read from the project's files.
     /// </summary>
     string ResolveStartupFile(ProjectContext context);
 }
