@@ -98,7 +98,7 @@ public class BreakpointMargin : AbstractMargin
         }
     }
 
-    protected override void OnMouseLeftButtonDown(System.Windows.Input.MouseButtonEventArgs e)
+    protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         var view = TextView;
         if (view is null || _filePath is null) return;

@@ -33,7 +33,7 @@ public class ScriptDialogService : IEditorDialogService
         RunSync(() => _dialogService.AskInputAsync(title, message));
 
     // Blocks the caller while pumping the WPF dispatcher.
-    private static T RunSync<T>(System.Func<Task<T>> startTask)
+    private static T RunSync<T>(Func<Task<T>> startTask)
     {
         // The task is started on the calling thread, so it is this thread's dispatcher that gets
         // pumped below.
@@ -56,7 +56,7 @@ public class ScriptDialogService : IEditorDialogService
     /// <summary>
     /// Same pump as the generic overload, for dialogs that return no value.
     /// </summary>
-    private static void RunSync(System.Func<Task> startTask)
+    private static void RunSync(Func<Task> startTask)
     {
         var task = startTask();
         if (!task.IsCompleted)
