@@ -351,7 +351,7 @@ public sealed class YPackService : IYPackService
             License: GetString(dict, "license"),
             Engines: GetStringMap(dict, "engines"),
             Dependencies: GetStringMap(dict, "dependencies"),
-            Level: GetString(dict, "level") is { } lvl ? YPackInstallLevelExtensions.ParseLuaLevel(lvl) : null,
+            Level: GetString(dict, "level") is { } lvl ? lvl.ParseLuaLevel() : null,
             InstallDir: GetString(dict, "installdir"));
     }
 
